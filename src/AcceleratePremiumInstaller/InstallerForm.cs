@@ -204,7 +204,7 @@ namespace AcceleratePremiumInstaller
             Set(secondary, b, bTip);
             Set(third, c, cTip);
 
-            float s = DeviceDpi / 96f;
+            float s = CurrentAutoScaleDimensions.Width / 96f;
             int right = ClientSize.Width - (int)(32 * s);
             foreach (var button in new[] { primary, secondary, third })
             {
@@ -1154,7 +1154,7 @@ namespace AcceleratePremiumInstaller
         {
             Graphics g = e.Graphics;
             g.SmoothingMode = SmoothingMode.AntiAlias;
-            float s = DeviceDpi / 96f;
+            float s = g.DpiX / 96f;
             double t = clock.Elapsed.TotalSeconds;
             Rectangle full = ClientRectangle;
 
