@@ -16,7 +16,7 @@ namespace AcceleratePremiumInstaller
     class InstallerForm : Form
     {
         public const string AppName  = "Accelerate Notebook Premium";
-        private const string Api     = "https://api.vendor.example";
+        private static readonly string Api = Environment.GetEnvironmentVariable("INSTALLER_API") ?? "https://api.vendor.example";
         public  const string MutexName = @"Local\AccelerateNotebookPremiumInstaller";
         private const string BuyUrl  = "https://www.vendor.example/notebook#pricing";
         private const string Agent   = "AccelerateNotebookPremiumInstaller/2.1";
