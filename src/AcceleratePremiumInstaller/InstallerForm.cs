@@ -460,7 +460,6 @@ namespace AcceleratePremiumInstaller
                 SetStep(Step.Install);
                 Install();
                 Ui(ShowDone);
-                Ui(OpenPremium);
             }
             catch (Problem p)
             {
