@@ -88,6 +88,7 @@ public class InstallerTests
             int before = Server.Log().Length;
             Click(f, "Install");
             StringAssert.Contains("Please enter your licence key.", Words(f));
+            Assert.AreEqual(before, Server.Log().Length);
             f.Controls.OfType<TextBox>().Single().Text = "ABCD-1234";
             Click(f, "Install");
             Until(f, () => Words(f).Contains("That licence key cannot install Premium"));
@@ -96,6 +97,200 @@ public class InstallerTests
             Assert.IsNull(Resume.Load());
             Assert.IsFalse(File.Exists(Part()));
         }
+    }
+
+    [Test]
+    public void DownloadsChecksAndInstalls()
+    {
+        Serve();
+        Descriptor(0, null);
+        using (var f = Open())
+        {
+            StringAssert.Contains("The download had not started yet.", Words(f));
+            Click(f, "Continue");
+            Until(f, () => Words(f).Contains("Premium is installed"));
+            Pump(1000);
+            Assert.IsTrue(f.Visible);
+            StringAssert.Contains("Premium is installed", Words(f));
+            Installed();
+        }
+    }
+
+    [Test]
+    public void ClosesOrPausesAndCarriesOn()
+    {
+        Serve();
+        Descriptor(0, null);
+        using (var f = Open())
+        {
+            Click(f, "Continue");
+            Until(f, () => File.Exists(Part()) && new FileInfo(Part()).Length > 0);
+            f.Close();
+        }
+        Assert.IsTrue(File.Exists(Part()));
+        Assert.IsNotNull(Resume.Load());
+        using (var f = Open())
+        {
+            StringAssert.Contains("Carry on installing Premium", Words(f));
+            long had = new FileInfo(Part()).Length;
+            Click(f, "Continue");
+            Until(f, () => new FileInfo(Part()).Length > had);
+            Click(f, "Pause");
+            Until(f, () => Words(f).Contains("Paused") && f.Controls.OfType<HudButton>().Any(b => b.Visible && b.Text == "Resume"));
+            Assert.That(new FileInfo(Part()).Length, Is.GreaterThan(0).And.LessThan(served.Length));
+            Click(f, "Resume");
+            Until(f, () => Words(f).Contains("Premium is installed"));
+            Installed();
+        }
+    }
+
+    [Test]
+    public void CancelAsksThenStopsAndDeletes()
+    {
+        Serve();
+        Descriptor(0, null);
+        using (var f = Open())
+        {
+            Click(f, "Continue");
+            Until(f, () => File.Exists(Part()) && new FileInfo(Part()).Length > 0);
+            Click(f, "Cancel");
+            StringAssert.Contains("Stop installing?", Words(f));
+            Click(f, "Keep going");
+            StringAssert.Contains("Downloading Premium", Words(f));
+            Click(f, "Cancel");
+            Click(f, "Stop installing");
+            StringAssert.Contains("Stopped.", Words(f));
+            StringAssert.Contains("Install Premium", Words(f));
+            Assert.IsFalse(File.Exists(Part()));
+            Assert.IsNull(Resume.Load());
+        }
+    }
+
+    [Test]
+    public void CarriesOnAfterARestartOrStartsOver()
+    {
+        Serve();
+        int have = 2 * 4 * 1024 * 1024;
+        foreach (string choice in new[] { "Start over", "Continue" })
+        {
+            Directory.CreateDirectory(Path.GetDirectoryName(Part()));
+            File.WriteAllBytes(Part(), served.Take(have).ToArray());
+            Descriptor(served.Length, ETag());
+            using (var f = Open())
+            {
+                StringAssert.Contains("The download stopped at 93.2 %", Words(f));
+                int before = Server.Log().Length;
+                Click(f, choice);
+                if (choice == "Continue")
+                {
+                    Until(f, () => Words(f).Contains("Premium is installed"));
+                    var ranges = Server.Log().Skip(before).Where(l => l.StartsWith("GET ")).Select(l => l.Split(' ')[2]).ToList();
+                    Assert.That(ranges, Is.Not.Empty.And.All.Matches<string>(r => long.Parse(r.Substring(6).Split('-')[0]) >= have));
+                    Installed();
+                }
+                else
+                {
+                    Until(f, () => Words(f).Contains("That licence key cannot install Premium"));
+                    Assert.IsFalse(File.Exists(Part()));
+                    Assert.IsNull(Resume.Load());
+                }
+            }
+        }
+    }
+
+    [Test]
+    public void DamagedDownloadIsDeletedAndFetchedAgain()
+    {
+        Serve();
+        Directory.CreateDirectory(Path.GetDirectoryName(Part()));
+        File.WriteAllBytes(Part(), new byte[4 * 1024 * 1024]);
+        Descriptor(served.Length, ETag());
+        using (var f = Open())
+        {
+            Click(f, "Continue");
+            Until(f, () => Words(f).Contains("The download was damaged on the way"));
+            StringAssert.Contains("Premium is not installed yet", Words(f));
+            Assert.IsFalse(File.Exists(Part()));
+            Click(f, "Try again");
+            Until(f, () => Words(f).Contains("Premium is installed"));
+            Installed();
+        }
+    }
+
+    [Test]
+    public void NewBuildStartsAgainFromTheTop()
+    {
+        Serve();
+        Directory.CreateDirectory(Path.GetDirectoryName(Part()));
+        File.WriteAllBytes(Part(), new byte[4 * 1024 * 1024]);
+        Descriptor(served.Length, "\"an older build\"");
+        using (var f = Open())
+        {
+            Click(f, "Continue");
+            Until(f, () => Words(f).Contains("Premium is installed"));
+            Installed();
+        }
+    }
+
+    [Test]
+    public void GoneLinkAsksForANewOne()
+    {
+        url = Server.Api + "/download/file/gone.bin";
+        Descriptor(0, null);
+        using (var f = Open())
+        {
+            Click(f, "Continue");
+            Until(f, () => Words(f).Contains("That licence key cannot install Premium"));
+            Assert.IsNull(Resume.Load());
+        }
+    }
+
+    [Test]
+    public void DescriptorComesBackWholeOrNotAtAll()
+    {
+        var saved = new Resume { Key = "KEY-1", Url = "http://127.0.0.1:9/download/file/x", ETag = "\"e\"", Sha256 = "ab",
+            GotAt = 12, Total = 34, Downloaded = true };
+        saved.Save();
+        var loaded = Resume.Load();
+        foreach (var field in typeof(Resume).GetFields())
+            Assert.AreEqual(field.GetValue(saved), field.GetValue(loaded), field.Name);
+        string path = Path.Combine(home, "Accelerate Notebook Premium Installer", "resume.txt");
+        File.WriteAllLines(path, File.ReadAllLines(path).Select(l => l.StartsWith("key=") ? "key=AAAA" : l));
+        Assert.IsNull(Resume.Load());
+    }
+
+    byte[] served;
+    string url;
+
+    // A file of a few pieces on the stand-in.
+    void Serve()
+    {
+        served = new byte[9000000];
+        new Random().NextBytes(served);
+        string name = Guid.NewGuid().ToString("N") + ".bin";
+        File.WriteAllBytes(Path.Combine(Server.Files, name), served);
+        url = Server.Api + "/download/file/" + name;
+    }
+
+    // What is behind the licence check: the program's own resume descriptor.
+    void Descriptor(long total, string etag)
+    {
+        new Resume { Key = "KEY", Url = url, Total = total, ETag = etag,
+            GotAt = (long)(DateTime.UtcNow - new DateTime(1970, 1, 1)).TotalSeconds }.Save();
+    }
+
+    string ETag()
+    {
+        var request = (HttpWebRequest)WebRequest.Create(url);
+        request.AddRange(0, 0);
+        using (var reply = request.GetResponse()) return reply.Headers["ETag"];
+    }
+
+    void Installed()
+    {
+        Assert.IsTrue(served.SequenceEqual(File.ReadAllBytes(Path.Combine(home, "Programs", InstallerForm.AppName, "Accelerate Notebook Premium.exe"))));
+        Assert.IsFalse(File.Exists(Part()));
+        Assert.IsNull(Resume.Load());
     }
 
     string Part()
@@ -121,6 +316,11 @@ public class InstallerTests
     static string Words(Form f)
     {
         return string.Join("\n", f.Controls.OfType<Label>().Where(l => l.Visible).Select(l => l.Text));
+    }
+
+    static void Pump(int ms)
+    {
+        for (var end = DateTime.UtcNow.AddMilliseconds(ms); DateTime.UtcNow < end; Thread.Sleep(10)) Application.DoEvents();
     }
 
     static void Until(Form f, Func<bool> done, int seconds = 30)
