@@ -119,12 +119,8 @@ public class InstallerTests
     [Test]
     public void ClosesOrPausesAndCarriesOn()
     {
-        Serve();
-        Descriptor(0, null);
-        using (var f = Open())
+        using (var f = Downloading())
         {
-            Click(f, "Continue");
-            Until(f, () => File.Exists(Part()) && new FileInfo(Part()).Length > 0);
             f.Close();
         }
         Assert.IsTrue(File.Exists(Part()));
@@ -147,12 +143,8 @@ public class InstallerTests
     [Test]
     public void CancelAsksThenStopsAndDeletes()
     {
-        Serve();
-        Descriptor(0, null);
-        using (var f = Open())
+        using (var f = Downloading())
         {
-            Click(f, "Continue");
-            Until(f, () => File.Exists(Part()) && new FileInfo(Part()).Length > 0);
             Click(f, "Cancel");
             StringAssert.Contains("Stop installing?", Words(f));
             Click(f, "Keep going");
@@ -173,8 +165,7 @@ public class InstallerTests
         int have = 2 * 4 * 1024 * 1024;
         foreach (string choice in new[] { "Start over", "Continue" })
         {
-            Directory.CreateDirectory(Path.GetDirectoryName(Part()));
-            File.WriteAllBytes(Part(), served.Take(have).ToArray());
+            WritePart(served.Take(have).ToArray());
             Descriptor(served.Length, ETag());
             using (var f = Open())
             {
@@ -202,8 +193,7 @@ public class InstallerTests
     public void DamagedDownloadIsDeletedAndFetchedAgain()
     {
         Serve();
-        Directory.CreateDirectory(Path.GetDirectoryName(Part()));
-        File.WriteAllBytes(Part(), new byte[4 * 1024 * 1024]);
+        WritePart(new byte[4 * 1024 * 1024]);
         Descriptor(served.Length, ETag());
         using (var f = Open())
         {
@@ -221,8 +211,7 @@ public class InstallerTests
     public void NewBuildStartsAgainFromTheTop()
     {
         Serve();
-        Directory.CreateDirectory(Path.GetDirectoryName(Part()));
-        File.WriteAllBytes(Part(), new byte[4 * 1024 * 1024]);
+        WritePart(new byte[4 * 1024 * 1024]);
         Descriptor(served.Length, "\"an older build\"");
         using (var f = Open())
         {
@@ -277,6 +266,23 @@ public class InstallerTests
     {
         new Resume { Key = "KEY", Url = url, Total = total, ETag = etag,
             GotAt = (long)(DateTime.UtcNow - new DateTime(1970, 1, 1)).TotalSeconds }.Save();
+    }
+
+    // A form from a new descriptor, once the download has put its first bytes in the part file.
+    InstallerForm Downloading()
+    {
+        Serve();
+        Descriptor(0, null);
+        var f = Open();
+        Click(f, "Continue");
+        Until(f, () => File.Exists(Part()) && new FileInfo(Part()).Length > 0);
+        return f;
+    }
+
+    void WritePart(byte[] bytes)
+    {
+        Directory.CreateDirectory(Path.GetDirectoryName(Part()));
+        File.WriteAllBytes(Part(), bytes);
     }
 
     string ETag()
