@@ -294,14 +294,19 @@ public class InstallerTests
 
     void Installed()
     {
-        Assert.IsTrue(served.SequenceEqual(File.ReadAllBytes(Path.Combine(home, "Programs", InstallerForm.AppName, "Accelerate Notebook Premium.exe"))));
+        Assert.IsTrue(served.SequenceEqual(File.ReadAllBytes(Final())));
         Assert.IsFalse(File.Exists(Part()));
         Assert.IsNull(Resume.Load());
     }
 
+    string Final()
+    {
+        return Path.Combine(home, "Programs", InstallerForm.AppName, "Accelerate Notebook Premium.exe");
+    }
+
     string Part()
     {
-        return Path.Combine(home, "Programs", InstallerForm.AppName, "Accelerate Notebook Premium.exe.download");
+        return Final() + ".download";
     }
 
     static void Click(Form f, string text)
