@@ -513,7 +513,7 @@ namespace AcceleratePremiumInstaller
             byte[] form = Encoding.UTF8.GetBytes("license_key=" + Uri.EscapeDataString(state.Key) + "&platform=windows");
             request.ContentLength = form.Length;
             current = request;
-            using (var out_ = request.GetRequestStream()) out_.Write(form, 0, form.Length);
+            using (var body = request.GetRequestStream()) body.Write(form, 0, form.Length);
             string place;
             using (var reply = (HttpWebResponse)request.GetResponse())
                 place = reply.Headers["Location"] ?? "";
@@ -1203,13 +1203,13 @@ namespace AcceleratePremiumInstaller
                 g.DrawString("ACCELERATE NOTEBOOK PREMIUM", label, accent, 58 * s, 29 * s);
             }
 
-            RectangleF line0 = new RectangleF(32 * s, 140 * s, 536 * s, 1.5f * s);
+            RectangleF divider = new RectangleF(32 * s, 140 * s, 536 * s, 1.5f * s);
             if (screen != Screen.Working && screen != Screen.Confirm)
             {
-                using (var line = new LinearGradientBrush(line0, Hud.A(Hud.Cyan, 140), Hud.A(Hud.Violet, 40), 0F))
-                    g.FillRectangle(line, line0);
-                float travel = (float)((t % 3.0) / 3.0) * line0.Width;
-                Hud.Glow(g, new PointF(line0.X + travel, line0.Y), 14 * s, Hud.Cyan, 120);
+                using (var line = new LinearGradientBrush(divider, Hud.A(Hud.Cyan, 140), Hud.A(Hud.Violet, 40), 0F))
+                    g.FillRectangle(line, divider);
+                float travel = (float)((t % 3.0) / 3.0) * divider.Width;
+                Hud.Glow(g, new PointF(divider.X + travel, divider.Y), 14 * s, Hud.Cyan, 120);
             }
 
             if (screen == Screen.Key)
